@@ -272,6 +272,7 @@ namespace iikoConnectorForSymelin
                 switch (result)
                 {
                     case 0:
+                    {
                         // Применить купон
                         PluginContext.Log.Info("Применить купон");
                         // A coupon is applied to the first container in the order that has no
@@ -314,6 +315,7 @@ namespace iikoConnectorForSymelin
                             SetDiscount(data.items.Where(a => a.coupon_code != null).Sum(a => a.price.Value), PluginContext.Operations.GetOrderById(ctx.order.Id), ctx.os, data.items.Where(a => a.coupon_code != null).Select(a => (a.productId, a.price ?? 0)));
                         }
                         break;
+                    }
                     case 1:
                         // Принять тару
                         PluginContext.Log.Info("Принять тару");

@@ -1,0 +1,9 @@
+namespace iikoConnectorForSymelin
+{
+    /// <summary>
+    /// Data context of TareSettingsForm.
+    /// </summary>
+    public class InfoModel
+    {
+    }
+}
