@@ -20,7 +20,8 @@ namespace Resto.Front.Api.UI
 
     /// <summary>
     /// Answers: "yes"/"ok" for yes or OK, anything else for no; an empty line cancels a yes/no/cancel
-    /// popup, a chooser (giving -1) or an input dialog (giving null); a chooser takes the index.
+    /// popup, a chooser (giving -1) or an input dialog (giving null); a chooser takes the index. OK and
+    /// error popups ask nothing: they are only written.
     /// </summary>
     public sealed class TextViewManager : IViewManager
     {
