@@ -136,10 +136,8 @@ namespace Resto.Front.Api.Exceptions
 
 namespace Resto.Front.Api.Extensions
 {
-    using System.Linq;
-
     public static class UserExtensions
     {
-        public static IEnumerable<IRole> GetUserRoles(this IUser user) => user.Roles.AsEnumerable();
+        public static IEnumerable<IRole> GetUserRoles(this IUser user) => user.Roles;
     }
 }
