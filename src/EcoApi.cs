@@ -72,7 +72,8 @@ namespace iikoConnectorForSymelin
             {
                 // The server's error body, when there is one, becomes the error text and no till
                 // message is shown; only transport failures without a response reach the operator.
-                var stream = ex.Response?.GetResponseStream();
+                // Closing the error body's stream releases the response and its connection.
+                using (var stream = ex.Response?.GetResponseStream())
                 if (stream != null)
                 {
                     var result = new StreamReader(stream).ReadToEnd();
@@ -111,7 +112,8 @@ namespace iikoConnectorForSymelin
             }
             catch (WebException ex)
             {
-                var stream = ex.Response?.GetResponseStream();
+                // Closing the error body's stream releases the response and its connection.
+                using (var stream = ex.Response?.GetResponseStream())
                 if (stream != null)
                 {
                     var result = new StreamReader(stream).ReadToEnd();
@@ -205,9 +207,8 @@ namespace iikoConnectorForSymelin
 
         internal static TareResponse GetTare(string search_string, out string error)
         {
-            // The search text is appended without URL encoding, so characters such as & or spaces
-            // change the query.
-            var result = GET("/v1/tare?search=" + search_string, out error);
+            // The search text is URL-encoded, so characters such as & or spaces stay in the value.
+            var result = GET("/v1/tare?search=" + Uri.EscapeDataString(search_string), out error);
             if (!string.IsNullOrEmpty(error))
                 return null;
 
@@ -216,7 +217,7 @@ namespace iikoConnectorForSymelin
 
         internal static CouponResponse CheckCoupon(string coupon_code, out string error)
         {
-            var result = GET("/v1/coupon?search=" + coupon_code, out error);
+            var result = GET("/v1/coupon?search=" + Uri.EscapeDataString(coupon_code), out error);
             if (!string.IsNullOrEmpty(error))
                 return null;
 
@@ -224,17 +225,17 @@ namespace iikoConnectorForSymelin
         }
 
         /// <summary>
-        /// Any error from the server is dropped here; callers cannot tell a failed sale from a
-        /// recorded one.
+        /// A sale the server refuses or that does not reach it sets error, so callers can tell a
+        /// failed sale from a recorded one.
         /// </summary>
-        internal static void SellForMoney(TareData item)
+        internal static void SellForMoney(TareData item, out string error)
         {
-            var response = POST(item, "/v1/tare/sell-for-money", out var error);
+            var response = POST(item, "/v1/tare/sell-for-money", out error);
         }
 
-        internal static void SellForCoupon(TareData item)
+        internal static void SellForCoupon(TareData item, out string error)
         {
-            var response = POST(item, "/v1/tare/sell-for-coupon", out var error);
+            var response = POST(item, "/v1/tare/sell-for-coupon", out error);
         }
 
         /// <summary>

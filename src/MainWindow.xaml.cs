@@ -24,14 +24,14 @@ namespace iikoConnectorForSymelin
 
         public List<TareSetting> TareSettings { get; set; }
         /// <summary>
-        /// Works on a copy of the list, but the TareSetting objects in it are shared, so edits to
-        /// product_id reach the caller's items even on Cancel.
+        /// Works on copies of the list and of its TareSetting objects, so edits to product_id reach
+        /// the caller's items only when it copies them back after OK.
         /// </summary>
         public TareSettingsForm(List<TareSetting> tareSettings, IViewManager vm)
         {
             InitializeComponent();
             this.vm = vm;
-            this.TareSettings = tareSettings.ToList();
+            this.TareSettings = tareSettings.Select(a => new TareSetting { type = a.type, product_id = a.product_id }).ToList();
             this.Init();
         }
         public void Init()
@@ -65,9 +65,18 @@ namespace iikoConnectorForSymelin
                 else
                 {
                     // The stored id is looked up as is; a product removed since it was assigned
-                    // makes this lookup fail here.
-                    var product = PluginContext.Operations.GetProductById(tareSetting.product_id);
-                    textBlock.Text = product.Name;
+                    // fails the lookup and is shown as not assigned, so it can be assigned again.
+                    try
+                    {
+                        var product = PluginContext.Operations.GetProductById(tareSetting.product_id);
+                        textBlock.Text = product.Name;
+                    }
+                    catch (Exception ex)
+                    {
+                        PluginContext.Log.Error(ex.ToString());
+                        textBlock.Text = "Не назначено!";
+                        textBlock.FontWeight = FontWeights.Bold;
+                    }
                 }
 
                 g.Children.Add(textBlock);

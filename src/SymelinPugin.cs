@@ -39,7 +39,7 @@ namespace iikoConnectorForSymelin
         public void Dispose()
         {
             // Subscriptions are disposed in reverse order of registration, and then the UI thread
-            // is shut down.
+            // is shut down if the plugin started it.
             while (subscriptions.Count > 0)
             {
                 subscriptions.Pop().Dispose();
@@ -214,15 +214,20 @@ namespace iikoConnectorForSymelin
                         // The price is cleared before reporting, so the service is not sent the
                         // menu price.
                         item.price = null;
+                        string error;
                         if (item.coupon_code != null)
                         {
                             // Сообщить об использовании купона
-                            EcoApi.SellForCoupon(item);
+                            EcoApi.SellForCoupon(item, out error);
                         }
                         else
                         {
-                            EcoApi.SellForMoney(item);
+                            EcoApi.SellForMoney(item, out error);
                         }
+                        // A sale the service did not record is shown to the cashier; printing
+                        // still goes on.
+                        if (!string.IsNullOrEmpty(error))
+                            PluginContext.Operations.AddWarningMessage($"Symelin: тара {item.tare_code} не учтена: {error}", PluginName);
                     }
                 }
             }
@@ -421,6 +426,13 @@ namespace iikoConnectorForSymelin
                                     if (ctx.vm.ShowYesNoPopup($"Стакан {res.tare?.shipment?.tare_type?.public_name} уже выдан. Завершить предыдущую сессию?", "Завершить активную сессию?"))
                                     {
                                         EcoApi.ReturnTare(search_string, out error);
+                                        // A session that could not be closed keeps the cup from
+                                        // being issued.
+                                        if (!string.IsNullOrEmpty(error))
+                                        {
+                                            ctx.vm.ShowErrorPopup(error);
+                                            break;
+                                        }
                                     }
                                     else
                                     {
@@ -722,8 +734,10 @@ namespace iikoConnectorForSymelin
                             }
                             catch (Exception e)
                             {
+                                // Any other failure is not the front starting up: it is logged
+                                // and the start goes on.
                                 PluginContext.Log.Error(e.ToString());
-                                Thread.Sleep(5000);
+                                break;
                             }
                         }
                     }
@@ -739,12 +753,16 @@ namespace iikoConnectorForSymelin
             }
         }
 
+        /// <summary>Set when InitializeUiDispatcher started the WPF Application, so only that one is shut down.</summary>
+        private static bool ownsUiDispatcher;
+
         private static void InitializeUiDispatcher()
         {
             // If a WPF Application already exists in the process, it is reused, because only one
             // can exist per AppDomain.
             if (Application.Current != null)
                 return;
+            ownsUiDispatcher = true;
 
             using (var uiThreadStartedSignal = new ManualResetEvent(false))
             {
@@ -780,7 +798,9 @@ namespace iikoConnectorForSymelin
 
         private static void ShutdownUiDispatcher()
         {
-            System.Windows.Application.Current.Dispatcher.BeginInvokeShutdown(
+            // An Application that the host started is left running.
+            if (ownsUiDispatcher)
+                System.Windows.Application.Current.Dispatcher.BeginInvokeShutdown(
             System.Windows.Threading.DispatcherPriority.Normal);
         }
 

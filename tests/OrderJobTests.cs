@@ -1,5 +1,9 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.UI;
 using Xunit;
 
 namespace iikoConnectorForSymelin.Tests
@@ -33,6 +37,33 @@ namespace iikoConnectorForSymelin.Tests
 
             Assert.Equal("tare_ready_for_sale", Tare("C004").status);
             Assert.Equal("C004", Data().items.Single().tare_code);
+        }
+
+        [Fact]
+        public void IssueRefusesACupWhoseSessionCannotBeClosed()
+        {
+            // Another till takes the cup back while the cashier is asked to close its session.
+            var screen = new TextViewManager(new AnswersThen("2\nC004\nyes\nno\nno", "yes", () => Tare("C004").status = "tare_ready_for_sale"), Screen);
+            Front.PressOrderEditButton("Symelin", Order, screen);
+
+            Assert.Empty(Order.Items);
+            Assert.Contains("[error] {\"help_message\":\"Тара не находится в обращении\"}", Screen.ToString());
+        }
+
+        private sealed class AnswersThen : StringReader
+        {
+            private readonly string answer;
+            private readonly Action then;
+
+            public AnswersThen(string answers, string answer, Action then) : base(answers) => (this.answer, this.then) = (answer, then);
+
+            public override string ReadLine()
+            {
+                var line = base.ReadLine();
+                if (line == answer)
+                    then();
+                return line;
+            }
         }
 
         [Fact]
@@ -114,17 +145,33 @@ namespace iikoConnectorForSymelin.Tests
 
             Assert.Equal(("tare_on_hand", "tare_on_hand"), (Tare("C001").status, Tare("C002").status));
             Assert.True(Service.Data.coupons.Single(c => c.code == "1001").used);
+            Assert.Empty(Front.Messages);
+
+            // A reprint reports the coupon again, which the service refuses: the cashier is told.
+            Front.CashChequePrinting.Fire(Order.Id);
+            Assert.Contains("тара C002 не учтена: ", Front.Messages.Single());
         }
 
         [Fact]
         public void StartWarnsWhenTheServiceIsDown()
         {
             // The other start branches run the UI operation, whose lambda touches WPF and so cannot
-            // run under Mono: InitTares would retry it for ever.
+            // run under Mono.
             Service.Dispose();
             InitTares();
 
             Assert.Contains(Front.Messages, m => m.StartsWith("warning: Symelin: Symelin: "));
+        }
+
+        [Fact]
+        public async Task StartGoesOnWhenTheSettingsPromptFails()
+        {
+            // Nothing is mapped, so the start prompts; under Mono the prompt fails each time it runs.
+            SymelinPugin.TareSettings.GetData().Clear();
+            Front.ViewManager = Answers();
+
+            var start = Task.Run(InitTares);
+            Assert.Same(start, await Task.WhenAny(start, Task.Delay(TimeSpan.FromSeconds(30))));
         }
     }
 }
