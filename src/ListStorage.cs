@@ -90,7 +90,7 @@ namespace iikoConnectorForSymelin
             }
         }
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         {
             this.storage.RemoveAllData();
         }

@@ -481,13 +481,13 @@ namespace iikoConnectorForSymelin
                             // Each issued container adds one unit of the mapped product for the
                             // first guest. The new item's Id is stored so the later coupon
                             // discount and the cleanup can find it.
-                            var d = ctx.os.AddOrderProductItem(1, product, PluginContext.Operations.GetOrderById(ctx.order.Id), ctx.order.Guests.FirstOrDefault(), null, PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+                            var orderItem = ctx.os.AddOrderProductItem(1, product, PluginContext.Operations.GetOrderById(ctx.order.Id), ctx.order.Guests.FirstOrDefault(), null, PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
 
                             var instance = new TareData()
                             {
                                 tare_code = search_string,
                                 price = product.Price,
-                                productId = d.Id
+                                productId = orderItem.Id
                             };
                             PluginContext.Log.Info("Add tare item : " + JsonConvert.SerializeObject(instance));
                             data.items.Add(instance);

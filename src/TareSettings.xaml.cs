@@ -180,7 +180,7 @@ namespace iikoConnectorForSymelin
             }
         }
 
-        private void Checkou_Button_Click(object sender, RoutedEventArgs e)
+        private void Checkout_Button_Click(object sender, RoutedEventArgs e)
         {
             Close();
         }
