@@ -230,12 +230,12 @@ namespace iikoConnectorForSymelin
         /// </summary>
         internal static void SellForMoney(TareData item, out string error)
         {
-            var response = POST(item, "/v1/tare/sell-for-money", out error);
+            POST(item, "/v1/tare/sell-for-money", out error);
         }
 
         internal static void SellForCoupon(TareData item, out string error)
         {
-            var response = POST(item, "/v1/tare/sell-for-coupon", out error);
+            POST(item, "/v1/tare/sell-for-coupon", out error);
         }
 
         /// <summary>
@@ -244,7 +244,7 @@ namespace iikoConnectorForSymelin
         /// </summary>
         internal static void ReturnTare(string search_string, out string error)
         {
-            var response = POST(new
+            POST(new
             {
                 box_search_string = search_string,
             }, "/v1/tare/get-back-anonymous", out error);
@@ -252,7 +252,7 @@ namespace iikoConnectorForSymelin
 
         internal static void ReturnTareUser(string search_string, string phoneNumber, out string error)
         {
-            var response = POST(new
+            POST(new
             {
                 box_search_string = search_string,
                 phone = phoneNumber,

@@ -113,7 +113,7 @@ namespace iikoConnectorForSymelin
 
                             // The form is a WPF window, so it must run on the plugin's own
                             // dispatcher thread that was started in InitializeUiDispatcher.
-                            System.Windows.Application.Current.Dispatcher.Invoke((Action)(() =>
+                            System.Windows.Application.Current.Dispatcher.Invoke(() =>
                             {
                                 var form = new TareSettingsForm(tareSettings, ctx.Item1);
                                 form.ShowDialog();
@@ -130,7 +130,7 @@ namespace iikoConnectorForSymelin
                                 // The data is saved even when the form was cancelled, which keeps
                                 // any newly added unmapped types.
                                 TareSettings.Save();
-                            }));
+                            });
                         }
                     }));
             InitTares();
@@ -154,7 +154,7 @@ namespace iikoConnectorForSymelin
                     var result = EcoApi.GetTare(qr, out var err);
                     if (!string.IsNullOrEmpty(err))
                     {
-                        PluginContext.Operations.AddWarningMessage(err, "Symelin");
+                        PluginContext.Operations.AddWarningMessage(err, PluginName);
                         return false;
                     }
 
@@ -605,7 +605,7 @@ namespace iikoConnectorForSymelin
                     os.AddFlexibleSumDiscount(discount_sum, Discount, PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin("PIN_PLACEHOLDER"));
                     // The selective step limits the flexible discount to the couponed items and
                     // their prices. It uses the order as it is after the discount has been added.
-                    var res = os.ChangeSelectiveDiscount(itemsWithSum.ToList(), PluginContext.Operations.GetOrderById(order.Id), Discount, os.AuthenticateByPin("PIN_PLACEHOLDER"));
+                    os.ChangeSelectiveDiscount(itemsWithSum.ToList(), PluginContext.Operations.GetOrderById(order.Id), Discount, os.AuthenticateByPin("PIN_PLACEHOLDER"));
                 }
             }
             catch (Exception e)
@@ -623,7 +623,7 @@ namespace iikoConnectorForSymelin
                     return;
                 }
 
-                PluginContext.Log.Info("ClearDiscount " + JsonConvert.SerializeObject((PluginContext.Operations.GetOrderById(order.Id).Discounts), new JsonSerializerSettings
+                PluginContext.Log.Info("ClearDiscount " + JsonConvert.SerializeObject(PluginContext.Operations.GetOrderById(order.Id).Discounts, new JsonSerializerSettings
                 {
                     ReferenceLoopHandling = ReferenceLoopHandling.Ignore
                 }));
@@ -709,7 +709,7 @@ namespace iikoConnectorForSymelin
 
                                     if (vm.ShowOkCancelPopup("iikoConnector for symelin", $"Внимание! Настройка тары не завершена, выполните настройку типов тары.", "Настроить тару", "Закрыть"))
                                     {
-                                        System.Windows.Application.Current.Dispatcher.Invoke((Action)(() =>
+                                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
                                         {
                                             var form = new TareSettingsForm(tareSettings, vm);
                                             form.ShowDialog();
@@ -722,7 +722,7 @@ namespace iikoConnectorForSymelin
                                                 }
                                             }
                                             TareSettings.Save();
-                                        }));
+                                        });
 
                                     }
                                 });
